@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Net;
+using System.Threading;
+
+namespace EvreTor
+{
+public class HttpServer
+{
+  private readonly string baseURL;
+  private readonly Dictionary<string, Func<HttpListenerRequest, string>> callbacks = new Dictionary<string, Func<HttpListenerRequest, string>>();
+  private readonly HttpListener _listener = new HttpListener();
+  
+  public HttpServer(int port)
+  {
+    if (!HttpListener.IsSupported)
+        throw new System.NotSupportedException("Needs Windows XP SP2, Server 2003 or later.");
+
+    this.baseURL = "http://localhost:" + port+"/";
+    _listener.Prefixes.Add(this.baseURL);
+    _listener.Start();
+
+  }
+
+  private string onRequest(HttpListenerRequest request)
+  {
+    string method = request.HttpMethod.ToString();
+    string path = request.Url.ToString();
+    path = path.Substring(this.baseURL.Length);
+    string id = method + "_" + path;
+    if (callbacks.ContainsKey(id))
+    {
+        var call = callbacks[id];
+        return call(request);
+    }   
+    return null;
+  }
+
+  public void addCallback(HttpMethod method, string url, Func<HttpListenerRequest, string> callback)
+  {
+    string id = method.ToString() + "_" + url;
+    callbacks.Add(id, callback);
+  }
+  public void Run()
+  {
+    ThreadPool.QueueUserWorkItem(o =>
+    {
+      Console.WriteLine("Webserver running...");
+      try
+      {
+        while (_listener.IsListening)
+        {
+          ThreadPool.QueueUserWorkItem((c) =>
+          {
+            var ctx = c as HttpListenerContext;
+            try
+            {
+              string requestResult = onRequest(ctx.Request);
+              byte[] buf = Encoding.UTF8.GetBytes( requestResult );
+              var origin = ctx.Request.Headers.Get("origin");
+              var access = ctx.Request.Headers.Get("Access-Control-Request-Headers");
+              if (origin == null)
+                  origin = "*";
+              ctx.Response.AddHeader("Access-Control-Allow-Origin", origin);
+              if (access != null)
+                  ctx.Response.AddHeader("Access-Control-Allow-Headers", access);
+              ctx.Response.AddHeader("Access-Control-Allow-Methods", "POST, GET, OPTIONS");
+              ctx.Response.AddHeader("Content-Type", "application/json");
+              ctx.Response.Headers.Remove("server");
+              ctx.Response.ContentLength64 = buf.Length;
+              ctx.Response.OutputStream.Write(buf, 0, buf.Length);
+            }
+            catch (Exception e)
+            {
+              Console.WriteLine(e);
+            } // suppress any exceptions
+            finally
+            {
+              // always close the stream
+              ctx.Response.OutputStream.Close();
+            }
+          }, _listener.GetContext());
+        }
+      }
+      catch (Exception ex)
+      {
+        Console.WriteLine(ex);
+      } // suppress any exceptions
+    });
+  }
+  public void Stop()
+  {
+    _listener.Stop();
+    _listener.Close();
+  }
+}
+}
