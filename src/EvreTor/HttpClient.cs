@@ -24,10 +24,12 @@ namespace EvreTor
       }
 
       // read response
-      HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-      Stream resStream = response.GetResponseStream();
-      StreamReader reader = new StreamReader(resStream);
-      return reader.ReadToEnd();
+      using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+      {
+        Stream resStream = response.GetResponseStream();
+        StreamReader reader = new StreamReader(resStream);
+        return reader.ReadToEnd();
+      }
     }
   }
 }

@@ -11,6 +11,19 @@ namespace FT
 		public const int IZ_PWM_CHAN    = Params.nPwmOutputs;
 	}
 
+	public enum InputMode
+	{
+		ANALOG_10V, ANALOG_5KOHM, DIGITAL_10V, DIGITAL_5KOHM, ULTRASONIC
+	}
+
+	public struct CounterConfig
+	{
+		public byte mode;
+		public byte padding0;
+		public byte padding1;
+		public byte padding2;
+	}
+
     public struct InputConfig
 	{
 		byte mode;

@@ -13,6 +13,44 @@ namespace FT
 		public const int nIRChannels    = 4;
 	}
 
+	public class CommandID
+	{
+		public const uint QueryStatus  = 0xDC21219A;
+		public const uint StartOnline  = 0x163FF61D;
+		public const uint UpdateConfig = 0x060EF27E;
+		public const uint ExchangeData = 0xCC3597BA;
+		public const uint StopOnline   = 0x9BE5082C;
+	}
+
+	public class ResponseID
+	{
+		public const uint QueryStatus  = 0xBAC9723E;
+		public const uint StartOnline  = 0xCA689F75;
+		public const uint UpdateConfig = 0x9689A68C;
+		public const uint ExchangeData = 0x4EEFAC41;
+		public const uint StopOnline   = 0xFBF600D2;
+	}
+
+	public abstract class Command
+	{
+		public abstract void writeTo(OutputStream oStream);
+	}
+
+	public abstract class Response
+	{
+		public uint id;
+
+		public void readFrom(InputStream iStream)
+		{
+			id = iStream.readUInt();
+			_readFrom(iStream);
+		}
+
+		abstract protected void _readFrom(InputStream iStream);
+
+		public abstract bool isValid();
+	}
+
 	public class CommandExchangeData : Command
 	{
 		private ExchangeDataOut data;

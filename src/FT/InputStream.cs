@@ -5,6 +5,13 @@ using System.Threading;
 
 namespace FT
 {
+    public class FTException : Exception
+    {
+        public FTException(string message) : base(message)
+        {
+        }
+    }
+
     public class OutputStream
     {
         Socket sck;

@@ -1,0 +1,7 @@
+namespace EvreTor
+{
+  public class DTOPlaySound
+  {
+    public int idx;
+  }
+}

@@ -1,0 +1,8 @@
+namespace EvreTor
+{
+  public enum HttpMethod
+  {
+    GET,
+    POST
+  }
+}
