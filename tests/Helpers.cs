@@ -109,6 +109,7 @@ namespace EvreTor.Tests
         g.Invoke((Action)g.Close);
       Assert.True(ended(5000), "program ended");
       Assert.Null(error);
+      StandIn.until(() => !txt.online, "StopOnline sent when the window closed");
     }
   }
 

@@ -31,9 +31,10 @@ namespace EvreTor.Tests
     public void StartShowsTheTXTInTheWindow()
     {
       Assert.Equal("[\"TestTXT\"]", ProgramRun.get("status"));
+      txt.input("I1 42");
       txt.input("C4 31");
-      StandIn.until(() => run.guiText(c => true).Contains("TestTXT [FW: 4.6.6]")
-        && run.guiText(c => true).Contains("C4:     31"), "window shows name, firmware and counter");
+      StandIn.until(() => run.guiText(c => true).Contains("TestTXT [FW: 4.6.6]") && run.guiText(c => true).Contains("I1:     42")
+        && run.guiText(c => true).Contains("C4:     31"), "window shows name, firmware, input and counter");
     }
 
     [Fact]
