@@ -97,6 +97,23 @@ namespace EvreTor.Tests
       return HttpClient.postJSON("http://localhost:8000/" + route, json);
     }
 
+    // "<status> <Access-Control-Allow-Origin>" of a request as a web page at origin (null: a program) sends it
+    public static string request(string method, string route, string origin, string body = null)
+    {
+      var req = (HttpWebRequest)WebRequest.Create("http://localhost:8000/" + route);
+      req.Method = method;
+      if (origin != null)
+        req.Headers.Add("Origin", origin);
+      if (body != null)
+        using (var w = new System.IO.StreamWriter(req.GetRequestStream()))
+          w.Write(body);
+      HttpWebResponse r;
+      try { r = (HttpWebResponse)req.GetResponse(); }
+      catch (WebException e) { r = (HttpWebResponse)e.Response; }
+      using (r)
+        return (int)r.StatusCode + " " + r.Headers["Access-Control-Allow-Origin"];
+    }
+
     public bool ended(int ms)
     {
       return thread.Join(ms);

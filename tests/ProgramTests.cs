@@ -52,6 +52,8 @@ namespace EvreTor.Tests
     public void Ping()
     {
       Assert.Equal("pong", ProgramRun.get("ping"));
+      Assert.Equal("404 *", ProgramRun.request("GET", "nothere", null));
+      Assert.Equal("200 http://localhost:3000", ProgramRun.request("OPTIONS", "update", "http://localhost:3000"));
     }
 
     [Fact]
@@ -66,6 +68,7 @@ namespace EvreTor.Tests
     {
       ProgramRun.post("sound", "{\"idx\":4}");
       StandIn.until(() => txt.soundIndex == 4, "sound 4 at the TXT");
+      Assert.Equal("500 ", ProgramRun.request("POST", "sound", null, "{\"idx\":"));
     }
 
     [Fact]
@@ -73,6 +76,9 @@ namespace EvreTor.Tests
     {
       ProgramRun.post("update", "{\"pwmOutputValues\":[100,null,null,null,null,null,null,200]}");
       StandIn.until(() => txt.pwm[0] == 100 && txt.pwm[7] == 200, "O1 and O8 on");
+      Assert.Equal("404 ", ProgramRun.request("POST", "reset", "http://example.org", ""));
+      Thread.Sleep(300);
+      Assert.Equal(100, txt.pwm[0]);
       ProgramRun.post("reset", "");
       StandIn.until(() => txt.pwm.All(v => v == 0), "all outputs off");
     }
@@ -134,6 +140,9 @@ namespace EvreTor.Tests
         ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait();
       }
       StandIn.until(() => label() == "", "WS label hidden");
+      var foreign = new ClientWebSocket();
+      foreign.Options.SetRequestHeader("Origin", "http://example.org");
+      Assert.ThrowsAny<Exception>(() => foreign.ConnectAsync(new Uri("ws://localhost:8001/"), CancellationToken.None).Wait());
     }
 
     [Fact]

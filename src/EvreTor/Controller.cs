@@ -143,7 +143,7 @@ namespace EvreTor
 
     private string httpGetStatus(HttpListenerRequest request)
     {
-      return "[\""+dev.Name+"\"]";
+      return dev == null ? "[]" : "[\""+dev.Name+"\"]";
     }
     private string httpPostPlay(HttpListenerRequest arg)
     {

@@ -22,7 +22,7 @@ public class FTWebSocketServer
   public void setup(Controller controller)
   {
     this.controller = controller;
-    _server.AddWebSocketService<Session>("/", s => s.server = this);
+    _server.AddWebSocketService<Session>("/", s => { s.server = this; s.OriginValidator = HttpServer.isLocalOrigin; });
     controller.ReallyChanged += (s, e) => broadcast("changed " + current());
     controller.SoundDone += (s, e) => broadcast("sounddone");
   }
@@ -92,7 +92,7 @@ public class FTWebSocketServer
       case "ping":
         return "ping pong";
       case "status":
-        return "status [\"" + dev.Name + "\"]";
+        return dev == null ? "status []" : "status [\"" + dev.Name + "\"]";
       case "current":
         return "current " + current();
       case "sound":

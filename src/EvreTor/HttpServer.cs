@@ -25,6 +25,8 @@ public class HttpServer
 
   private string onRequest(HttpListenerRequest request)
   {
+    if (!isLocalOrigin(request.Headers.Get("origin")))
+      return null;
     string method = request.HttpMethod.ToString();
     string path = request.Url.ToString();
     path = path.Substring(this.baseURL.Length);
@@ -42,6 +44,14 @@ public class HttpServer
     string id = method.ToString() + "_" + url;
     callbacks.Add(id, callback);
   }
+
+  // A browser names the page that sends a request in its Origin header; other programs send none.
+  public static bool isLocalOrigin(string origin)
+  {
+    Uri uri;
+    return origin == null || (Uri.TryCreate(origin, UriKind.Absolute, out uri) && uri.IsLoopback);
+  }
+
   public void Run()
   {
     ThreadPool.QueueUserWorkItem(o =>
@@ -56,13 +66,16 @@ public class HttpServer
             var ctx = c as HttpListenerContext;
             try
             {
+              ctx.Response.StatusCode = 500;
               string requestResult = onRequest(ctx.Request);
-              byte[] buf = Encoding.UTF8.GetBytes( requestResult );
+              ctx.Response.StatusCode = requestResult != null || ctx.Request.HttpMethod == "OPTIONS" ? 200 : 404;
+              byte[] buf = Encoding.UTF8.GetBytes( requestResult ?? "" );
               var origin = ctx.Request.Headers.Get("origin");
               var access = ctx.Request.Headers.Get("Access-Control-Request-Headers");
               if (origin == null)
                   origin = "*";
-              ctx.Response.AddHeader("Access-Control-Allow-Origin", origin);
+              if (origin == "*" || isLocalOrigin(origin))
+                  ctx.Response.AddHeader("Access-Control-Allow-Origin", origin);
               if (access != null)
                   ctx.Response.AddHeader("Access-Control-Allow-Headers", access);
               ctx.Response.AddHeader("Access-Control-Allow-Methods", "POST, GET, OPTIONS");
@@ -74,7 +87,7 @@ public class HttpServer
             catch (Exception e)
             {
               Console.WriteLine(e);
-            } // suppress any exceptions
+            } // the client gets status 500 unless its answer has begun
             finally
             {
               // always close the stream
