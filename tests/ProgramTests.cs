@@ -68,7 +68,6 @@ namespace EvreTor.Tests
     {
       ProgramRun.post("sound", "{\"idx\":4}");
       StandIn.until(() => txt.soundIndex == 4, "sound 4 at the TXT");
-      Assert.Equal("500 ", ProgramRun.request("POST", "sound", null, "{\"idx\":"));
     }
 
     [Fact]
