@@ -116,7 +116,7 @@ namespace EvreTor
     private string askIP()
     {
       string ip = "192.168.7.2";
-      if (InputDialog.IPDIalog(ref ip) == DialogResult.Cancel)
+      if (InputDialog.IPDialog(ref ip) == DialogResult.Cancel)
       {
         Application.Exit();
         Application.ExitThread();

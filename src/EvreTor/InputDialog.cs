@@ -6,7 +6,7 @@ namespace EvreTor
 {
   public class InputDialog
   {
-    public static DialogResult IPDIalog(ref string ip)
+    public static DialogResult IPDialog(ref string ip)
     {
       Form form = new Form();
       form.Text = "IP address of the TXT";
