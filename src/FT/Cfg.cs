@@ -96,9 +96,9 @@ namespace FT
 
 		public X1config()
 		{
-			 motor = new bool[4];
-			 uni = new InputConfig[ 8 ];
-			 cnt = new CounterConfig[ 4 ];
+			 motor = new bool[Params.nMotorOutputs];
+			 uni = new InputConfig[ Params.nUniversalInputs ];
+			 cnt = new CounterConfig[ Params.nCounters ];
 			 motor_config = new short[ 16 ];
 		}
 
