@@ -29,7 +29,7 @@ namespace EvreTor
       try {
         img.Image = Image.FromStream(
             Assembly.GetAssembly(this.GetType()).GetManifestResourceStream("Background"));
-      } catch (Exception e) {}
+      } catch (Exception) {}
       Text = "EvreTor v1.25";
 
       btnDownload.Text = "Download";
@@ -75,8 +75,7 @@ namespace EvreTor
       img.Location = new Point(0, 0);
       img.Size = new Size(imW, imH);
 
-      Icon icon = new Icon(Assembly.GetAssembly(this.GetType()).GetManifestResourceStream("AppIcon"));
-      Icon = icon;
+      Icon = new Icon(Assembly.GetAssembly(this.GetType()).GetManifestResourceStream("AppIcon"));
 
       Size = new Size( imW+16, imH+41 );
       Show();
@@ -142,7 +141,7 @@ namespace EvreTor
 
     public void setDevice( FTDevice dev )
     {
-      this.dev = dev;;
+      this.dev = dev;
       lblDevice.Text = dev.Name + " [FW: "+dev.Firmware+"]";
     }
 
@@ -152,7 +151,7 @@ namespace EvreTor
       {
         this.Invoke(new Func<FTDevice,bool>(doSetData), dev);
       } 
-      catch( Exception e){}
+      catch( Exception){}
     }
 
     public void setWS(int read, int write)
@@ -179,7 +178,7 @@ namespace EvreTor
       {
         this.Invoke(new Func<bool>(doShowInputChange));
       } 
-      catch( Exception e){}
+      catch( Exception){}
     }
     
     private bool doShowInputChange()
@@ -254,7 +253,6 @@ namespace EvreTor
     private bool doSetData(FTDevice dev)
     {
         var s = dev.getSensors();
-        dev.getControl();
         var cfg = dev.getConfig();
         String str = "";
 

@@ -27,7 +27,7 @@ public class HttpServer
   {
     if (!isLocalOrigin(request.Headers.Get("origin")))
       return null;
-    string method = request.HttpMethod.ToString();
+    string method = request.HttpMethod;
     string path = request.Url.ToString();
     path = path.Substring(this.baseURL.Length);
     string id = method + "_" + path;

@@ -3,8 +3,6 @@ using System.IO;
 
 namespace EvreTor
 {
-    using System;
-    using System.IO;
     using Newtonsoft.Json;
 
     public class JSONHelper
